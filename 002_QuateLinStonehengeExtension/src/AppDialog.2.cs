@@ -1,0 +1,10 @@
+using QuateLin.Stonehenge.Extensions;
+
+namespace QuateLin.Stonehenge.Extension;
+
+/// <summary>
+/// Empty class implementing IStonehengeExtension; adds no members of its own.
+/// </summary>
+public class AppDialog : IStonehengeExtension
+{
+}

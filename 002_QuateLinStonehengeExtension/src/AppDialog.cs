@@ -1,0 +1,12 @@
+/*
+ * Declares an extension type whose only member is a fixed version string.
+ */
+using QuateLin.Stonehenge.Extensions;
+
+namespace QuateLin.Stonehenge.Extension
+{
+    public class AppDialog : IStonehengeExtension
+    {
+        public string Version => "1.0.0";
+    }
+}

@@ -1,0 +1,10 @@
+using QuateLin.Stonehenge.Extensions;
+
+namespace QuateLin.Stonehenge.Extension;
+
+/// <summary>
+/// Empty on purpose: implementing IStonehengeExtension alone registers the extension.
+/// </summary>
+public class Mermaid : IStonehengeExtension
+{
+}
