@@ -5,6 +5,6 @@ namespace QuateLin.Stonehenge.Extension;
 /// <summary>
 /// Empty class implementing IStonehengeExtension; adds no members of its own.
 /// </summary>
-public class AppDialog : IStonehengeExtension
+public partial class AppDialog : IStonehengeExtension
 {
 }

@@ -5,7 +5,7 @@ using QuateLin.Stonehenge.Extensions;
 
 namespace QuateLin.Stonehenge.Extension
 {
-    public class AppDialog : IStonehengeExtension
+    public partial class AppDialog : IStonehengeExtension
     {
         public string Version => "1.0.0";
     }

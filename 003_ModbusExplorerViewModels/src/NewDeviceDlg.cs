@@ -249,7 +249,7 @@ public class NewDeviceDlg : StonehengeComponent
 
         // The entered values are saved as defaults before the duplicate and profile checks, so
         // they are remembered even when those checks reject the device.
-        _defaultSection.Set("Name", Name);
+        _defaultSection.Set("Name", Name.Value);
 
         ModbusConnectionParameters parameters = ConnectionType switch
         {

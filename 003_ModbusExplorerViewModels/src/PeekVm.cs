@@ -6,6 +6,7 @@
  */
 using QuateLin.Framework.Types;
 using QuateLin.Modbus;
+using QuateLin.Modbus.Models;
 using QuateLin.Modbus.Tcp;
 using QuateLin.Stonehenge.Core;
 using QuateLin.Stonehenge.ViewModel;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using QuateLin.Framework.AppUtils;
-using QuateLin.Modbus.Model;
+using QuateLin.Modbus.Models;
 using QuateLin.Stonehenge.Core;
 using QuateLin.Stonehenge.ViewModel;
 using Microsoft.Extensions.Configuration;

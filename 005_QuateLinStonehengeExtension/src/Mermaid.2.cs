@@ -5,6 +5,6 @@ namespace QuateLin.Stonehenge.Extension;
 /// <summary>
 /// Empty on purpose: implementing IStonehengeExtension alone registers the extension.
 /// </summary>
-public class Mermaid : IStonehengeExtension
+public partial class Mermaid : IStonehengeExtension
 {
 }

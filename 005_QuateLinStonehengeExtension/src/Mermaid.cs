@@ -5,7 +5,7 @@ using QuateLin.Stonehenge.Extensions;
 
 namespace QuateLin.Stonehenge.Extension;
 
-public class Mermaid : IStonehengeExtension
+public partial class Mermaid : IStonehengeExtension
 {
     public string Version => "11.12.2";
 

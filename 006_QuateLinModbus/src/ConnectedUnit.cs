@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using QuateLin.Framework.Timing;
 using Microsoft.Extensions.Logging;
 // ReSharper disable UnusedMember.Global
 // ReSharper disable MemberCanBeProtected.Global

@@ -10,7 +10,7 @@ namespace QuateLin.Modbus;
 /// </summary>
 public record ModbusConnectionParameters
 {
-    public ModbusType ConnectionType { get; init; } = ModbusType.Tcp;
+    public ModbusType ConnectionType { get; init; } = ModbusType.TCP;
     public bool CheckConnection { get; init; } = true;
 
     //  TCP / TLS
@@ -42,6 +42,7 @@ public record ModbusConnectionParameters
     //  RTU
     public ModbusConnectionParameters(string serialPort, int baudRate)
     {
+        ConnectionType = ModbusType.RTU;
         SerialPort = serialPort;
         BaudRate = baudRate;
     }
@@ -50,7 +51,7 @@ public record ModbusConnectionParameters
         Parity parity, int dataBits, StopBits stopBits)
         : this(serialPort, baudRate)
     {
-        ConnectionType = ModbusType.Rtu;
+        ConnectionType = ModbusType.RTU;
         Parity = parity;
         DataBits = dataBits;
         StopBits = stopBits;
@@ -58,7 +59,7 @@ public record ModbusConnectionParameters
 
     public override string ToString()
     {
-        if (ConnectionType == ModbusType.Rtu)
+        if (ConnectionType == ModbusType.RTU)
         {
             // Uses the first letter of the Parity enum name, so Even gives 'E' and None gives 'N'.
             var parText = Parity.ToString().First();

@@ -16,7 +16,7 @@ namespace QuateLin.Modbus
         }
         
         public ModbusDeviceConnectionParameters (IPAddress ipAddress, ushort ipPort, byte unitId = 1)
-            : base(ipAddress, ipPort, ModbusType.Tcp)
+            : base(ipAddress, ipPort, ModbusType.TCP)
         {
             UnitId = unitId;
         }
@@ -48,7 +48,7 @@ namespace QuateLin.Modbus
             var match = regIp.Match(parameters.Replace(" ",""));
             if (match.Success && match.Groups.Count >= 2)
             {
-                if (!IPAddress.TryParse(match.Groups[1].Value, out var ipAddress)) return null;
+                if (!System.Net.IPAddress.TryParse(match.Groups[1].Value, out var ipAddress)) return null;
 
                 ushort ipPort = 502;
                 if (!string.IsNullOrEmpty(match.Groups[3].Value))
@@ -81,9 +81,9 @@ namespace QuateLin.Modbus
                 }
                 
                 byte unitId = 1;
-                if (!string.IsNullOrEmpty(match.Groups[5].Value))
+                if (!string.IsNullOrEmpty(match.Groups[6].Value))
                 {
-                    if (!byte.TryParse(match.Groups[5].Value, out unitId)) return null;
+                    if (!byte.TryParse(match.Groups[6].Value, out unitId)) return null;
                 }
 
                 return new ModbusDeviceConnectionParameters(port, baud, unitId);

@@ -1,4 +1,3 @@
-using QuateLin.Modbus.ModbusFunction;
 
 namespace QuateLin.Modbus;
 

@@ -48,6 +48,7 @@ public class ConnectedUdpUnit : ConnectedUnit
 
         var bytesRead = _device.EndReceiveFrom(ar, ref _clientEndPoint);
         var dataStream = new MemoryStream(_state.Buffer.AsSpan(0, bytesRead).ToArray());
+        _device.BeginReceiveFrom(_state.Buffer, 0, UdpState.BufSize, SocketFlags.None, ref _clientEndPoint, OnReceive, _state);
         MbapHeader header;
         try
         {
