@@ -168,7 +168,8 @@ public sealed class Device : IDisposable
     void OpenSerial(string path)
     {
         var p = Track(new SerialPort(path, 9600, Parity.Even, 8, StopBits.One));
-        p.Open();
+        try { p.Open(); }
+        catch (ArgumentException) { Untrack(p); p = Track(new SerialPort(path, 9600, Parity.None, 8, StopBits.One)); p.Open(); } // a pty may refuse parity
         p.DiscardInBuffer();
         Console.WriteLine($"rtu listening on {path}");
         Run("rtu", () =>

@@ -1,6 +1,4 @@
-/* Stand-in Modbus device for tests and tries (own code, written from the Modbus spec).
-   Usage: ModbusDevice [--address IP] [--tcp PORT] [--udp PORT] [--tls PORT --cert PEM --key PEM]
-          [--serial PATH] [--units 1,2] [--size N] [--registers FILE] [--server-id TEXT] [--id "V|P|R|U|N|M|A"] */
+/* Stand-in Modbus device for tests and tries (own code, written from the Modbus spec): runs Device until Ctrl+C / SIGTERM. */
 using System.Runtime.InteropServices;
 
 namespace ModbusDevice;

@@ -1,9 +1,16 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using QuateLin.Framework.IniFile;
+using QuateLin.Stonehenge;
 using QuateLin.Modbus;
 using ModbusDevice;
+
+// The classes run one after another: each blocks threads while it waits for devices, and many at
+// once would starve the shared thread pool that socket completions need.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ModbusExplorer.Tests;
 
@@ -52,6 +59,9 @@ public static class Fixture
     /// </summary>
     public static Process PtyPair(string name)
     {
+        // A killed socat leaves its links behind.
+        File.Delete($"/dev/{name}0");
+        File.Delete($"/dev/{name}1");
         var socat = Process.Start("socat", $"pty,raw,echo=0,link=/dev/{name}0 pty,raw,echo=0,link=/dev/{name}1")!;
         for (var i = 0; i < 50 && !File.Exists($"/dev/{name}1"); i++) Thread.Sleep(100);
         return socat;
@@ -69,10 +79,68 @@ public static class Fixture
         return ($"{dir}/c.pem", $"{dir}/k.pem", $"{dir}/c.pfx");
     }
 
+    /// <summary>
+    /// A listener on address:502 whose accept queue is full, so that connecting to it hangs.
+    /// </summary>
+    public static Socket Stall(string address)
+    {
+        var listener = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Parse(address), 502));
+        listener.Listen(0);
+        using var filler = new TcpClient(address, 502);
+        return listener;
+    }
+
     private static void Run(string file, string args)
     {
         using var process = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardError = true })!;
         process.WaitForExit();
+    }
+}
+
+/// <summary>
+/// The program's Stonehenge host in-process on a free port with its own logger and profile file,
+/// driven as a browser does: GET a page, POST an action with a body of property paths.
+/// </summary>
+public sealed class Host : IDisposable
+{
+    public ListLogger Log { get; } = new();
+    public string Ini { get; }
+    private readonly StonehengeHost _host;
+    private readonly HttpClient _http = new();
+
+    public Host(string? ini = null)
+    {
+        _ = typeof(ModbusExplorer.ViewModels.ExplorerVm).Assembly;
+        Ini = ini ?? Path.GetTempFileName();
+        _host = new StonehengeHost(Log, Log, new Profile(Ini));
+        _host.Start(Fixture.FreePort());
+        _http.BaseAddress = new Uri($"http://127.0.0.1:{_host.Port}/ViewModel/");
+    }
+
+    public JsonElement Get(string page) => Read(_http.GetAsync(page).Result);
+
+    public JsonElement Post(string page, string action, object? body = null) =>
+        Read(_http.PostAsync($"{page}/{action}", new StringContent(JsonSerializer.Serialize(body ?? new { }))).Result);
+
+    /// <summary>GETs the page until the condition holds (an answer failing meanwhile is retried).</summary>
+    public JsonElement Until(string page, Func<JsonElement, bool> condition)
+    {
+        for (var i = 0; i < 300; i++, Thread.Sleep(50))
+        {
+            try { if (Get(page) is var state && condition(state)) return state; }
+            catch (HttpRequestException) { }
+        }
+        throw new TimeoutException(page);
+    }
+
+    private static JsonElement Read(HttpResponseMessage response) =>
+        JsonDocument.Parse(response.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result).RootElement;
+
+    public void Dispose()
+    {
+        _host.Dispose();
+        _http.Dispose();
     }
 }
 

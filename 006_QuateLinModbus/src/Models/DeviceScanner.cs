@@ -49,7 +49,10 @@ public sealed class DeviceScanner : IDisposable
                     {
                         Found?.Invoke(new ModbusDeviceModel { Parameters = new ModbusConnectionParameters(host, ModbusPort, ModbusType.TCP) });
                     }
-                    Progress?.Invoke(Interlocked.Increment(ref probed) * 100 / hosts.Length);
+                    lock (hosts)
+                    {
+                        Progress?.Invoke(++probed * 100 / hosts.Length);
+                    }
                 });
             }
             catch (OperationCanceledException)

@@ -22,15 +22,21 @@ public class UnitScanner
     {
         var parameters = new ModbusConnectionParameters(address, port, ModbusType.TCP);
         using var client = new ModbusTcpClient(NullLogger.Instance, new ModbusClientOptions { Retries = 1 }, "UnitScanner");
-        Parallel.For(1, 248, new ParallelOptions { MaxDegreeOfParallelism = 16 }, id =>
+        // Sixteen probes at a time, each on a thread of its own: a probe blocks while it waits.
+        var probes = Enumerable.Range(1, 16).Select(first => new Thread(() =>
         {
-            using var unit = client.Connect(parameters, (byte)id);
-            unit.ResponseTimeoutMs = 200;
-            var result = unit.ReadHoldingRegisters(0, 1);
-            if (result.ModbusExceptionCode != ModbusExceptionCode.GatewayTargetDeviceFailedToRespond)
+            for (var id = first; id < 248; id += 16)
             {
-                _logger.LogInformation("UnitScanner: {Address}:{Port} unit {UnitId} answers", address, port, id);
+                using var unit = client.Connect(parameters, (byte)id);
+                unit.ResponseTimeoutMs = 200;
+                var result = unit.ReadHoldingRegisters(0, 1);
+                if (result.ModbusExceptionCode != ModbusExceptionCode.GatewayTargetDeviceFailedToRespond)
+                {
+                    _logger.LogInformation("UnitScanner: {Address}:{Port} unit {UnitId} answers", address, port, id);
+                }
             }
-        });
+        })).ToList();
+        probes.ForEach(probe => probe.Start());
+        probes.ForEach(probe => probe.Join());
     }
 }

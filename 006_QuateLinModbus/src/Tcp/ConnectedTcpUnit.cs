@@ -51,7 +51,7 @@ public class ConnectedTcpUnit : ConnectedUnit
             }
 
             _stream = stream;
-            Task.Run(() => Receive(stream));
+            new Thread(() => Receive(stream)) { IsBackground = true }.Start(); // blocks for the connection's life: not on the thread pool
             Logger.LogInformation("ModbusTcpDevice: Connected to {Parameters}", Parameters);
         }
         catch (Exception e)
