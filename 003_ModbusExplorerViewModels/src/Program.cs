@@ -10,7 +10,7 @@ using QuateLin.Stonehenge;
 using var loggerFactory = LoggerFactory.Create(b => b.AddConsole().SetMinimumLevel(LogLevel.Information));
 var logger = loggerFactory.CreateLogger("ModbusExplorer");
 
-var settingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ModbusExplorer");
+var settingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "ModbusExplorer");
 Directory.CreateDirectory(settingsFolder);
 var settings = new Profile(Path.Combine(settingsFolder, "ModbusExplorer.ini"));
 var port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 8880;
