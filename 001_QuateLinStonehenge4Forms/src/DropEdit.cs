@@ -1,4 +1,4 @@
-/* Stand-in for the maker's Stonehenge4Forms drop-down edit: a plain model of an editable list. */
+/* An editable drop-down list for Stonehenge forms: a free text value with suggested values. */
 using QuateLin.Stonehenge.ViewModel;
 
 namespace QuateLin.Stonehenge.Forms.ViewModels;

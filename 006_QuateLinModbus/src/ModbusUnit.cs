@@ -1,4 +1,3 @@
-
 namespace QuateLin.Modbus;
 
 /// <summary>
