@@ -62,8 +62,6 @@ public class ConnectedTcpUnit : ConnectedUnit
         }
     }
 
-    public override bool WaitConnected(TimeSpan timeout) => IsConnected;
-
     public override void Disconnect()
     {
         var stream = _stream;
