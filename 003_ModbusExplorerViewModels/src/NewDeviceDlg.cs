@@ -170,7 +170,7 @@ public class NewDeviceDlg : StonehengeComponent
         CertFile = prm.CertificateFilename;
         CertPass = prm.CertificatePassword;
 
-        Profile = _defaultSection.Get<string>("Profile") ?? string.Empty;
+        Profile = _defaultSection.Get<string>("Profile") ?? Profile;
     }
 
     [ActionMethod]

@@ -103,13 +103,13 @@ public class ScanVm : ActiveViewModel
         Devices.Clear();
 
         var selectedAddresses = IpAddresses.Where(a => a.IsSelected).Select(a => a.Address).ToArray();
-        _deviceScanner.StartScanAddresses(selectedAddresses);
 
         // Handlers are attached on every start and detached in DeviceScannerOnDone, so repeated
         // scans never stack duplicate subscriptions.
         _deviceScanner.Progress += DeviceScannerOnProgress;
         _deviceScanner.Found += DeviceScannerOnFound;
         _deviceScanner.Done += DeviceScannerOnDone;
+        _deviceScanner.StartScanAddresses(selectedAddresses);
     }
 
     [ActionMethod]

@@ -61,6 +61,10 @@ namespace QuateLin.Modbus {
                 }
                 
             }
+            else
+            {
+                return new ModbusExceptionResponse(FunctionCode, result.ModbusExceptionCode, result.Errors);
+            }
             return response;
         }
     }

@@ -36,7 +36,7 @@ namespace QuateLin.Modbus {
         {
             var response = new ModbusResponse(FunctionCode);
             var result = modbusUnit.ReadInputDiscretes(Address, Count);
-            // On failure the response carries only the function code and no payload.
+            // On failure the response is an exception response with the unit's code.
             if (result.Success)
             {
                 modbusUnit.SignalRegistersAccessed(Address);
@@ -58,6 +58,10 @@ namespace QuateLin.Modbus {
                     response.AddPayload(value);
                 }
                 
+            }
+            else
+            {
+                return new ModbusExceptionResponse(FunctionCode, result.ModbusExceptionCode, result.Errors);
             }
             return response;
         }

@@ -25,7 +25,8 @@ namespace QuateLin.Modbus {
             }
             catch (Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached) Debugger.Break();
+                throw;
             }
         }
     }

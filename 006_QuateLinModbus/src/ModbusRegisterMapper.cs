@@ -106,9 +106,9 @@ public static class ModbusRegisterMapper
                     {
                         // ignored
                     }
-
-                    offset += (ushort)regs.Length;
                 }
+
+                offset += size;
             }
         }
 

@@ -153,7 +153,7 @@ public sealed class ConnectedRtuUnit : ConnectedUnit
             Logger.LogError("ModbusDevice: ExecuteRequest({FunctionCode}) failed: {Message}", request.FunctionCode, ex.Message);
             // Pauses only when a debugger is attached; otherwise the error is recorded in
             // LastError and the method returns.
-            System.Diagnostics.Debugger.Break();
+            if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
         }
     }
 }

@@ -101,7 +101,6 @@ public class ConnectedUdpUnit : ConnectedUnit
 
         try
         {
-            request.Header = new MbapHeader(UnitId);
             PendingRequests.Add(request);
 
             while (request.Retry < ClientOptions.Retries)
@@ -118,7 +117,7 @@ public class ConnectedUdpUnit : ConnectedUnit
 
                     if (request.WaitResponse(ResponseTimeoutMs))
                     {
-                        _connected = false;
+                        _connected = true;
                         return;
                     }
                 }

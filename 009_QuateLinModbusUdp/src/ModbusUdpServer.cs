@@ -48,6 +48,8 @@ public class ModbusUdpServer : IModbusServer, IDisposable
         {
             foreach (var unit in _units)
             {
+                unit.CoilsChanged -= OnUnitCoilsChanged;
+                unit.RegistersChanged -= OnUnitRegistersChanged;
                 unit.CoilsChanged += OnUnitCoilsChanged;
                 unit.RegistersChanged += OnUnitRegistersChanged;
             }
@@ -103,9 +105,13 @@ public class ModbusUdpServer : IModbusServer, IDisposable
             EndPoint remoteEp = new IPEndPoint(IPAddress.Any, 0);
             var bytesRead = _server.EndReceiveFrom(ar, ref remoteEp);
             var dataStream = new MemoryStream(_udpState.Buffer.AsSpan(0, bytesRead).ToArray());
+            var endPoint = remoteEp;
+            _server.BeginReceiveFrom(_udpState.Buffer, 0, UdpState.BufSize, SocketFlags.None,
+                ref remoteEp, OnReceive, _udpState);
+            var address = ((IPEndPoint)endPoint).Address;
+            if (_options.DenyList.Contains(address) || (_options.AllowList.Count > 0 && !_options.AllowList.Contains(address))) return;
             var header = MbapHeader.Parse(dataStream);
             var request = ModbusRequest.FromData(header, dataStream);
-            var endPoint = remoteEp;
             
             _logger.LogTrace("ModbusUdpServer: Received from {EndPoint}: {ByteCount} bytes", remoteEp.ToString(), bytesRead);
 
@@ -126,9 +132,6 @@ public class ModbusUdpServer : IModbusServer, IDisposable
                     dataStream.Dispose();
                     _receiver = null;
                 });
-
-            _server.BeginReceiveFrom(_udpState.Buffer, 0, UdpState.BufSize, SocketFlags.None,
-                ref remoteEp, OnReceive, _udpState);
         }
         catch (OperationCanceledException)
         {

@@ -163,12 +163,14 @@ public class MemoryData : IDataAccess
 {
     public ushort[] Holding { get; } = new ushort[1000];
     public bool[] Coils { get; } = new bool[1000];
+    public int FailAt { get; set; } = -1;
     public bool IsConnected => true;
     public void Connect() { }
-    public ModbusResult ReadCoils(ushort offset, ushort count) => ModbusResult.Ok(Coils[offset..(offset + count)]);
+    public ModbusResult ReadCoils(ushort offset, ushort count) =>
+        offset + count > Coils.Length ? ModbusResult.Failed(ModbusExceptionCode.IllegalDataAddress) : ModbusResult.Ok(Coils[offset..(offset + count)]);
     public ModbusResult ReadInputDiscretes(ushort offset, ushort count) => ReadCoils(offset, count);
     public ModbusResult ReadHoldingRegisters(ushort offset, ushort count) =>
-        offset + count > Holding.Length ? ModbusResult.Failed(ModbusExceptionCode.IllegalDataAddress) : ModbusResult.Ok(Holding[offset..(offset + count)]);
+        offset == FailAt || offset + count > Holding.Length ? ModbusResult.Failed(ModbusExceptionCode.IllegalDataAddress) : ModbusResult.Ok(Holding[offset..(offset + count)]);
     public ModbusResult ReadInputRegisters(ushort offset, ushort count) => ReadHoldingRegisters(offset, count);
     public ModbusResult WriteCoils(ushort offset, bool[] values) { values.CopyTo(Coils, offset); return ModbusResult.Ok(); }
     public ModbusResult WriteRegisters(ushort offset, ushort[] values) { values.CopyTo(Holding, offset); return ModbusResult.Ok(); }

@@ -48,6 +48,11 @@ public class ProtocolTests
         var failed = Assert.IsType<ModbusExceptionResponse>(Parse(new Function03ReadHoldingRegistersRequest(0, 2), "83 02"));
         Assert.Equal(ModbusExceptionCode.IllegalDataAddress, failed.ExceptionCode);
         Assert.Null(Parse(new Function04ReadInputRegistersRequest(0, 1), "03 02 0007"));
+        // a frame that ends early is no answer
+        Assert.Throws<EndOfStreamException>(() => Parse(new Function01ReadCoilsRequest(0, 10), "01 02 CD"));
+        Assert.Throws<EndOfStreamException>(() => Parse(new Function02ReadDiscreteInputsRequest(0, 10), "02 02 CD"));
+        Assert.Throws<EndOfStreamException>(() => Parse(new Function03ReadHoldingRegistersRequest(0, 2), "03 04 000A"));
+        Assert.Throws<EndOfStreamException>(() => Parse(new Function04ReadInputRegistersRequest(0, 2), "04 04 000A"));
 
         var id = Assert.IsType<Function43ReadDeviceIdentificationResponse>(
             Parse(new Function43ReadDeviceIdentificationRequest(ModbusReadDeviceIdCode.Basic, 0), "2B 0E 01 81 00 00 02 00 02 4142 01 01 43"));
@@ -108,6 +113,8 @@ public class ProtocolTests
         Assert.Equal(Bytes("0001 0000 0006 11 0F 0013 000A"), Answer("0F 0013 000A 02 CD01"));
         Assert.Equal(Bytes("0001 0000 0006 11 06 0003 0005"), Answer("06 0003 0005"));
         Assert.Equal(Bytes("0001 0000 0003 11 83 02"), Answer("03 03E7 0002"));
+        Assert.Equal(Bytes("0001 0000 0003 11 81 02"), Answer("01 03E7 0002"));
+        Assert.Equal(Bytes("0001 0000 0003 11 82 02"), Answer("02 03E7 0002"));
         Assert.Equal(Bytes("0001 0000 0003 11 87 01"), Answer("07"));
 
         Assert.Equal([10, 258, 5], data.Holding[1..4]);
@@ -165,6 +172,11 @@ public class ProtocolTests
             Assert.Equal((70000, "Inverter", 0.5f, DayOfWeek.Friday, 0), (read!.Power, read.Name, read.Factor, read.Day, read.NotMapped));
         }
         Assert.Null(ModbusRegisterMapper.TypeFromData<Nameplate>([]));
+
+        // a field whose read fails keeps its default, and the fields after it their own registers
+        data.FailAt = 12;
+        var partial = ModbusRegisterMapper.TypeFromRegisters<Nameplate>(data, 10)!;
+        Assert.Equal((70000, "", 0.5f, DayOfWeek.Friday), (partial.Power, partial.Name, partial.Factor, partial.Day));
     }
 
     [Fact]

@@ -38,8 +38,11 @@ public class UdpTests
         server.UnitCoilsChanged += (u, a) => changes.Add($"C{u}:{a}");
         Assert.True(server.Start());
 
+        // a datagram too short for a request is dropped, and the server goes on serving
+        using (var junk = new System.Net.Sockets.UdpClient()) junk.Send([1, 2, 3], 3, new IPEndPoint(IPAddress.Loopback, port));
         var unit = Connect(port, 1);
         Assert.Equal([1, 2, 3, 0x1234], unit.ReadHoldingRegisters(100, 4).Registers);
+        Assert.True(unit.IsConnected);
         Assert.True(unit.WriteRegisters(300, [5, 6]).Success);
         Assert.True(unit.WriteCoils(20, [true, true]).Success);
         Assert.Equal([5, 6], unit.ReadHoldingRegisters(300, 2).Registers);
@@ -53,5 +56,23 @@ public class UdpTests
         server.Terminate();
         unit.ResponseTimeoutMs = 300;
         Assert.Equal(ModbusResult.NoResponse(), unit.ReadHoldingRegisters(100, 1));
+    }
+
+    [Fact]
+    public void ServerAnswersOnlyTheHostsItsListsAllow()
+    {
+        var options = new ModbusUdpServerOptions { ServerAddress = IPAddress.Loopback, Port = (ushort)Fixture.FreePort() };
+        ModbusResult Read(ModbusUdpServerOptions listed, int timeout)
+        {
+            using var server = new ModbusUdpServer("s", NullLogger.Instance, [new ModbusUnit(new MemoryData(), 1)], listed);
+            Assert.True(server.Start());
+            var unit = Connect(options.Port, 1);
+            unit.ResponseTimeoutMs = timeout;
+            return unit.ReadHoldingRegisters(0, 1);
+        }
+
+        Assert.True(Read(options with { AllowList = [IPAddress.Loopback] }, 3000).Success);
+        Assert.Equal(ModbusResult.NoResponse(), Read(options with { AllowList = [IPAddress.Parse("127.0.0.2")] }, 300));
+        Assert.Equal(ModbusResult.NoResponse(), Read(options with { AllowList = [IPAddress.Loopback], DenyList = [IPAddress.Loopback] }, 300));
     }
 }
