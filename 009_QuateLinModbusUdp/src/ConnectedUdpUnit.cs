@@ -101,6 +101,7 @@ public class ConnectedUdpUnit : ConnectedUnit
 
         try
         {
+            request.Header = new MbapHeader(UnitId);
             PendingRequests.Add(request);
 
             while (request.Retry < ClientOptions.Retries)
