@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace ModbusExplorer.Tests;
 
 /// <summary>
-/// Issue 8: the new-device dialog of the explorer page, as the host serves it.
+/// The new-device dialog of the explorer page, as the host serves it.
 /// </summary>
 public class NewDeviceDlgTests
 {

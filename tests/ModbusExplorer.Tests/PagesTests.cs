@@ -7,7 +7,7 @@ using QuateLin.Modbus;
 namespace ModbusExplorer.Tests;
 
 /// <summary>
-/// Issue 7: the pages scan, peek, explorer and oss as the host serves them. The scan page offers
+/// The pages scan, peek, explorer and oss as the host serves them. The scan page offers
 /// 127.0.0.1, so the devices here listen on port 502 of 127.0.0.24x, late in its scan.
 /// </summary>
 public class PagesTests

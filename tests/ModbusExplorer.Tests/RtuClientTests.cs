@@ -5,7 +5,7 @@ using QuateLin.Modbus.Rtu;
 
 namespace ModbusExplorer.Tests;
 
-/// <summary>Issue 4: the RTU client over a socat pty pair, the stand-in on the other end.</summary>
+/// <summary>The RTU client over a socat pty pair, the stand-in on the other end.</summary>
 public class RtuClientTests
 {
     static ConnectedUnit Connect(string port) => new ModbusRtuClient(NullLogger.Instance, new ModbusClientOptions())

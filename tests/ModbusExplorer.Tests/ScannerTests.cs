@@ -6,7 +6,7 @@ using QuateLin.Modbus.Models;
 namespace ModbusExplorer.Tests;
 
 /// <summary>
-/// Issue 6: the device scanner over the /24 of a loopback address, and the unit scanner.
+/// The device scanner over the /24 of a loopback address, and the unit scanner.
 /// </summary>
 public class ScannerTests
 {

@@ -4,7 +4,7 @@ using QuateLin.Modbus.Tcp;
 
 namespace ModbusExplorer.Tests;
 
-/// <summary>Issue 3: the TCP client, also over TLS, against the device stand-in.</summary>
+/// <summary>The TCP client, also over TLS, against the device stand-in.</summary>
 public class TcpClientTests
 {
     /// <summary>Every operation on the stand-in's values (see Fixture.Registers), writes read back.</summary>

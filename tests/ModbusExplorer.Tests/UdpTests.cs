@@ -5,7 +5,7 @@ using QuateLin.Modbus.Udp;
 
 namespace ModbusExplorer.Tests;
 
-/// <summary>Issue 5: the UDP client against the stand-in, and the UDP server serving units.</summary>
+/// <summary>The UDP client against the stand-in, and the UDP server serving units.</summary>
 public class UdpTests
 {
     // Answers come through thread-pool callbacks, late while parallel tests block the pool: a
