@@ -236,7 +236,7 @@ public class NewDeviceDlg : StonehengeComponent
         }
 
         // Port 0 and anything above 65535 are refused, so the later ushort cast cannot wrap.
-        if (Port is < 1 or > 0xFFFF)
+        if (Port is < 1 or > ushort.MaxValue)
         {
             Message = "Invalid port. Valid range is 1..65535";
             return null;
@@ -276,9 +276,9 @@ public class NewDeviceDlg : StonehengeComponent
         // only in the defaults.
         if (!string.IsNullOrEmpty(Name.Value))
         {
-            var myDevice = _userSettings[Name.Value];
-            myDevice.Set("Parameters", modbusParameters);
-            myDevice.Set("Profile", Profile);
+            var deviceSection = _userSettings[Name.Value];
+            deviceSection.Set("Parameters", modbusParameters);
+            deviceSection.Set("Profile", Profile);
         }
 
         // A match stops the add, and the message names the existing device when it has a name.
@@ -469,8 +469,8 @@ public class NewDeviceDlg : StonehengeComponent
             Message = "Data bits has to be 5 .. 8";
             return false;
         }
-        // Converts the digit character to its value, e.g. '8' gives 8 - 5 + 5 = 8.
-        _dataBits = Format.Value[0] - '5' + 5;
+        // Converts the digit character to its value, e.g. '8' gives 8.
+        _dataBits = Format.Value[0] - '0';
 
         var parity = Format.Value[1];
         if (!"NOEMS".Contains(parity))
