@@ -15,23 +15,23 @@ public class InMemoryDataBlock<TData> where TData : struct
     /// The index is relative to the block start. Reads beyond the size give default(TData), and
     /// writes beyond it are dropped without an exception.
     /// </summary>
-    public TData this[ushort offset1]
+    public TData this[ushort index]
     {
         get
         {
-            if (offset1 >= _data.Length)
+            if (index >= _data.Length)
             {
                 return default;
             }
-            return _data[offset1];
+            return _data[index];
         }
         set
         {
-            if (offset1 >= _data.Length)
+            if (index >= _data.Length)
             {
                 return;
             }
-            _data[offset1] = value;
+            _data[index] = value;
         }
     }
 

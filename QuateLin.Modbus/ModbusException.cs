@@ -8,21 +8,21 @@ namespace QuateLin.Modbus;
 /// </summary>
 public static class ModbusException
 {
-    private const byte ExceptionCode = 0x80;
+    private const byte ExceptionFlag = 0x80;
 
     public static bool IsException(ModbusFunctionCode code)
     {
-        return (code & (ModbusFunctionCode)ExceptionCode) != 0;
+        return (code & (ModbusFunctionCode)ExceptionFlag) != 0;
     }
     public static ModbusFunctionCode GetFunctionCode(ModbusFunctionCode code)
     {
         // Clears only the high bit, so 0x83 gives 0x03; codes without the bit come back unchanged.
-        return (ModbusFunctionCode)((byte)code & ~ExceptionCode);
+        return (ModbusFunctionCode)((byte)code & ~ExceptionFlag);
     }
     public static ModbusFunctionCode GetExceptionFunctionCode(ModbusFunctionCode code)
     {
         // Sets the high bit, so 0x03 gives 0x83.
-        return (ModbusFunctionCode)((byte)code | ExceptionCode);
+        return (ModbusFunctionCode)((byte)code | ExceptionFlag);
     }
 }
 
