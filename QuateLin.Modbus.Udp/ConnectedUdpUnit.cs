@@ -26,7 +26,7 @@ public class ConnectedUdpUnit : ConnectedUnit
         RegisterLimit = 123;
         _logger = logger;
 
-        _deviceEndPoint = new IPEndPoint(IPAddress.Parse(parameters.IPAddress), (int)parameters.IPPort);
+        _deviceEndPoint = new IPEndPoint(IPAddress.Parse(parameters.IPAddress), parameters.IPPort);
         _logger.LogInformation("ModbusUdpDevice: Connected to {Endpoint}", _deviceEndPoint.ToString());
         _clientEndPoint = new IPEndPoint(IPAddress.Any, clientPort);
 

@@ -54,7 +54,7 @@ public class ModbusUdpServer : IModbusServer, IDisposable
                 unit.RegistersChanged += OnUnitRegistersChanged;
             }
             
-            var serverPort = new IPEndPoint(_options.ServerAddress, (int)_options.Port);
+            var serverPort = new IPEndPoint(_options.ServerAddress, _options.Port);
 
             _server?.Dispose();
             _server = new Socket(serverPort.AddressFamily, SocketType.Dgram, ProtocolType.Udp);

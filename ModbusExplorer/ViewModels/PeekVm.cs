@@ -39,12 +39,10 @@ public class PeekVm : ActiveViewModel
         : base(session)
     {
         _logger = logger;
-        AvailableTypes = Enum.GetValues(typeof(ModbusDataType))
-                            .Cast<ModbusDataType>()
+        AvailableTypes = Enum.GetValues<ModbusDataType>()
                             .Select(e => new SelectionValue((int)e, e.ToString()))
                             .ToArray();
-        AvailableFormats = Enum.GetValues(typeof(ModbusDataFormat))
-                            .Cast<ModbusDataFormat>()
+        AvailableFormats = Enum.GetValues<ModbusDataFormat>()
                             .Select(e => new SelectionValue((int)e, e.ToString()))
                             .ToArray();
     }
