@@ -5,21 +5,10 @@ namespace QuateLin.Modbus;
 /// </summary>
 public record DeviceIdentification
 {
-    private readonly byte objectId;
-
     /// <summary>
     /// Init-only, so it is fixed after creation; a with expression gives a changed copy.
     /// </summary>
-    public byte ObjectId
-    {
-        get => objectId;
-        init => objectId = value;
-    }
+    public byte ObjectId { get; init; }
 
     public string Value { get; init; } = string.Empty;
-
-    public DeviceIdentification()
-    {
-        Value = string.Empty;
-    }
 }

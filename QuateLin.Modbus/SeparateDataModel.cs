@@ -2,53 +2,30 @@ namespace QuateLin.Modbus;
 
 /// <summary>
 /// Defines a separated data model
+/// Record equality and printed text are built from its four blocks, so two models are equal
+/// only when all four blocks compare equal.
 /// </summary>
 public record SeparateDataModel : DataModel
 {
     /// <summary>
-    /// Record equality and printed text are built from these four fields, so two models are equal
-    /// only when all four blocks compare equal.
-    /// </summary>
-    private DataBlock inputDiscretes;
-    private DataBlock coils;
-    private DataBlock inputRegisters;
-    private DataBlock holdingRegisters;
-
-    /// <summary>
     /// Input discretes definition
     /// </summary>
-    public DataBlock InputDiscretes
-    {
-        get => inputDiscretes;
-        set { inputDiscretes = value; }
-    }
+    public DataBlock InputDiscretes { get; set; }
 
     /// <summary>
     /// Coils definition
     /// </summary>
-    public DataBlock Coils
-    {
-        get => coils;
-        set { coils = value; }
-    }
+    public DataBlock Coils { get; set; }
 
     /// <summary>
     /// Input registers definition
     /// </summary>
-    public DataBlock InputRegisters
-    {
-        get => inputRegisters;
-        set { inputRegisters = value; }
-    }
+    public DataBlock InputRegisters { get; set; }
 
     /// <summary>
     /// Holding registers definition
     /// </summary>
-    public DataBlock HoldingRegisters
-    {
-        get => holdingRegisters;
-        set { holdingRegisters = value; }
-    }
+    public DataBlock HoldingRegisters { get; set; }
 
     /// <summary>
     /// Each argument is stored through its property setter without any check, one block per table.

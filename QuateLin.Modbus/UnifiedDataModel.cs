@@ -5,16 +5,10 @@ namespace QuateLin.Modbus;
 /// </summary>
 public record UnifiedDataModel : DataModel
 {
-    private DataBlock registers;
-
     /// <summary>
     /// Register list
     /// </summary>
-    public DataBlock Registers
-    {
-        get => registers;
-        set { registers = value; }
-    }
+    public DataBlock Registers { get; set; }
 
     /// <inheritdoc />
     public UnifiedDataModel(ushort offset, ushort size)
