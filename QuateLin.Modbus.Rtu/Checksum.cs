@@ -10,14 +10,12 @@ public static class Checksum
 {
     public static ushort CalculateCrc(ModbusSerialPdu pdu)
     {
-        var crcbytes = Enumerable.ToArray(Enumerable.Concat([pdu.Address], pdu.Data));
-        var bufferLength = crcbytes.Length;
+        var crcbytes = new[] { pdu.Address }.Concat(pdu.Data).ToArray();
         ushort crc = 0xFFFF;
 
-        for (var index = 0; index < bufferLength; index++)
+        for (var index = 0; index < crcbytes.Length; index++)
         {
-            var nextByte = crcbytes[index];
-            unchecked { crc ^= nextByte; }
+            crc ^= crcbytes[index];
 
             for (var i = 8; i != 0; i--)
             {
