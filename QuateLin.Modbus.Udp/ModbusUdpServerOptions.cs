@@ -15,9 +15,9 @@ public record ModbusUdpServerOptions : ModbusServerOptions
     public List<IPAddress> DenyList { get; set; } = [];
 
     /// <summary>
-    /// Hides the base class Default.
+    /// Every local address, on 502, the standard Modbus port.
     /// </summary>
-    public new static ModbusUdpServerOptions Default => new()
+    public static ModbusUdpServerOptions Default => new()
     {
         ServerAddress = IPAddress.Any,
         Port = 502
